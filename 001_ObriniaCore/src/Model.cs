@@ -4,6 +4,12 @@ using System.Linq;
 
 namespace Obrinia.Core
 {
+    public enum FileKind { Gvul, Plan, Entity, Survey, Parcel }
+    public enum Severity { Error, Warning, Info }
+    public enum LayerKind { Polygon, Line, Point, Any }
+    /// <summary>The SIZE values of a print frame (rule GV-06).</summary>
+    public enum SizeCode { A0 = 0, A2 = 2, A3 = 3, A05 = 5, A1125 = 6, A15 = 7, A2A = 8, A3A = 9 }
+
     /// <summary>
     /// Value type; default is (0,0).
     /// </summary>
@@ -187,7 +193,7 @@ namespace Obrinia.Core
         public int Code;
         public string Name;
         public bool Legacy;
-        public LandUseCode(int code, string name, bool legacy) { Code = code; Name = name; Legacy = legacy; }
+        public LandUseCode(int code, string name, bool legacy = false) { Code = code; Name = name; Legacy = legacy; }
     }
 
     public sealed class LayerSpec
@@ -198,7 +204,7 @@ namespace Obrinia.Core
         public bool Mandatory;
         public string Status;
         public string[] Blocks;
-        public LayerSpec(FileKind f, string n, LayerKind k, bool m, string status, string[] blocks)
+        public LayerSpec(FileKind f, string n, LayerKind k, bool m, string status, params string[] blocks)
         { File = f; Name = n; Kind = k; Mandatory = m; Status = status; Blocks = blocks; }
     }
 
@@ -209,7 +215,7 @@ namespace Obrinia.Core
         public string Layer;
         public string[] Tags;      // attribute tags the rules require
         public bool Strict;
-        public BlockSpec(string n, FileKind f, string layer, string[] tags, bool strict)
+        public BlockSpec(string n, FileKind f, string layer, string[] tags, bool strict = true)
         { Name = n; File = f; Layer = layer; Tags = tags; Strict = strict; }
     }
 
@@ -217,6 +223,6 @@ namespace Obrinia.Core
     {
         public int Scale, Size;
         public double W, H;
-        public FrameSize(int scale, int size, double w, double h) { Scale = scale; Size = size; W = w; H = h; }
+        public FrameSize(int scale, SizeCode size, double w, double h) { Scale = scale; Size = (int)size; W = w; H = h; }
     }
 }
