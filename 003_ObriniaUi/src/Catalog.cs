@@ -123,7 +123,7 @@ public static class Catalog
     public static TaskDef ByCommand(string cmd) => All.First(t => t.Command == cmd);
 
     /// <summary>Task-and-branch pairs whose titles, words and command hold every word of the query; tasks not ready yet come last.</summary>
-    public static List<(TaskDef T, BranchDef B)> Search(string query)
+    public static List<(TaskDef Task, BranchDef Branch)> Search(string query)
     {
         // A null query is treated as empty. Words split on spaces and commas with empty pieces
         // dropped, so "קו, כחול" gives two words.

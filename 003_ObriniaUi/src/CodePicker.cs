@@ -71,7 +71,7 @@ public sealed class CodePicker : StackPanel
             // fewer buttons may show.
             foreach (var c in this.recent.Take(6))
             {
-                var y = Catalog.Symbol(c);
+                var y = Core.Catalog.Symbol(c);
                 if (y is not null)
                 {
                     wp.Children.Add(Small(y));
@@ -124,7 +124,7 @@ public sealed class CodePicker : StackPanel
     private void ShowChosen()
     {
         // A code missing from the catalog is shown the same as no choice.
-        var y = Code is int c ? Catalog.Symbol(c) : null;
+        var y = Code is int c ? Core.Catalog.Symbol(c) : null;
         if (y is null)
         {
             chosen.Content = Theme.Note("לא נבחר ייעוד. כל תא חייב קוד ייעוד אחד מטבלת המבא\"ת.");
@@ -153,7 +153,7 @@ public sealed class CodePicker : StackPanel
         var q = search.Text.Trim();
         // An empty query lists everything. Codes match by prefix, so "1" matches 10 and 100. Names
         // and sections match by case-insensitive substring.
-        var items = Catalog.Symbols.Where(s =>
+        var items = Core.Catalog.Symbols.Where(s =>
             q.Length == 0
             || s.Code.ToString().StartsWith(q)
             || s.Name.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0

@@ -153,7 +153,7 @@ public static class Forms
             }
             // Counts official layers of the first four kinds in Files.Order, skipping those with
             // status "ignore". The fifth kind does not add to this figure.
-            int entities = Files.Order.Take(4).Sum(k => Catalog.LayersOf(k).Count(l => l.Status != "ignore"));
+            int entities = Files.Order.Take(4).Sum(k => Core.Catalog.LayersOf(k).Count(l => l.Status != "ignore"));
             // The file count is a fixed "5", not computed.
             stats.Content = Theme.Stats((entities.ToString(), "שכבות רשמיות", Theme.Tone.Plain),
                 ("5", "קבצים בהגשה", Theme.Tone.Plain), ("1:" + Picked(scale).ToString("#,0"), "קנה מידה", Theme.Tone.Plain));
@@ -327,7 +327,7 @@ public static class Forms
             // passed so that code can get its own range.
             var next = req.No.Length > 0 ? req.No
                 : Cells.Next(ctx.Cells.Select(c => c.No), req.Code == 999);
-            var sym = req.Code != null ? Catalog.Symbol(req.Code.Value) : null;
+            var sym = req.Code != null ? Core.Catalog.Symbol(req.Code.Value) : null;
             string what = sym == null ? "" : sym.Code + " " + sym.Name;
 
             // The code branch only relabels existing cells, so the stats and the blue-line warning
@@ -397,7 +397,7 @@ public static class Forms
         // skipped, so fewer may appear.
         foreach (var code in ctx.Cells.Where(c => c.Code != null).Select(c => c.Code!.Value).Distinct().OrderBy(c => c).Take(12))
         {
-            var sym = Catalog.Symbol(code);
+            var sym = Core.Catalog.Symbol(code);
             if (sym == null) continue;
             var sp = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 12, 6) };
             sp.Children.Add(CodePicker.Swatch(sym, 26, 16));
@@ -432,7 +432,7 @@ public static class Forms
                     // has no frames.
                     int keep = (size.SelectedItem as ComboBoxItem)?.Tag is int k ? k : req.Size;
                     size.Items.Clear();
-                    foreach (var f in Catalog.Frames.Where(f => f.Scale == Picked(scale)).OrderBy(f => f.Size))
+                    foreach (var f in Core.Catalog.Frames.Where(f => f.Scale == Picked(scale)).OrderBy(f => f.Size))
                         size.Items.Add(new ComboBoxItem
                         {
                             Content = Ctx.SizeTitle(f.Size) + " · " + f.W.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "×" + f.H.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " מ'",
@@ -574,7 +574,7 @@ public static class Forms
     private static void Entity(Ctx ctx, ParcelRequest req, TaskWindow w)
     {
         var combo = new ComboBox();
-        foreach (var l in Catalog.LayersOf(FileKind.Entities).Where(l => l.Kind is LayerKind.Line or LayerKind.Polygon)
+        foreach (var l in Core.Catalog.LayersOf(FileKind.Entity).Where(l => l.Kind is LayerKind.Line or LayerKind.Polygon)
                                  .OrderBy(l => l.Kind).ThenBy(l => l.Name))
             combo.Items.Add(new ComboBoxItem
             {
@@ -597,7 +597,7 @@ public static class Forms
         w.Refresh = () =>
         {
             req.Layer = (string)((ComboBoxItem)combo.SelectedItem!).Tag!;
-            var layer = Catalog.Layer(FileKind.Entities, req.Layer);
+            var layer = Core.Catalog.Layer(FileKind.Entity, req.Layer);
             bool isLine = layer?.Kind == LayerKind.Line;
             // Inset applies only to line layers. For polygons the box is disabled but req.Inset
             // keeps its value.
@@ -654,9 +654,9 @@ public static class Forms
             // not included.
             string state = path.Length > 0 ? "קובץ המודד"
                          : n > 0 ? n + " ישויות"
-                         : k is FileKind.Template or FileKind.Plan ? "ריק, חובה!" : "לא נכלל";
+                         : k is FileKind.Gvul or FileKind.Plan ? "ריק, חובה!" : "לא נכלל";
             var lb = Theme.Text(Ctx.FileTitle(k) + " · " + state, 12);
-            if (n == 0 && path.Length == 0) Theme.Fg(lb, k is FileKind.Template or FileKind.Plan ? "Error" : "Dim");
+            if (n == 0 && path.Length == 0) Theme.Fg(lb, k is FileKind.Gvul or FileKind.Plan ? "Error" : "Dim");
             if (path.Length > 0) lb.ToolTip = path;
             row.Children.Add(lb);
             // The attached file's own name is shown only if it matches Package.NameRx. Otherwise
@@ -730,7 +730,7 @@ public static class Forms
                     // Counts files with entities, plus attached survey or parcel files, plus
                     // Template and Plan, which are always counted. With an empty drawing and no
                     // attachments this gives 2.
-                    int n = Files.Order.Count(k => (ctx.Counts.TryGetValue(k, out var c) && c > 0) || (k == FileKind.Survey && ctx.Plan.SurveyFile.Length > 0) || (k == FileKind.Parcel && ctx.Plan.ParcelFile.Length > 0) || k == FileKind.Template || k == FileKind.Plan);
+                    int n = Files.Order.Count(k => (ctx.Counts.TryGetValue(k, out var c) && c > 0) || (k == FileKind.Survey && ctx.Plan.SurveyFile.Length > 0) || (k == FileKind.Parcel && ctx.Plan.ParcelFile.Length > 0) || k == FileKind.Gvul || k == FileKind.Plan);
                     w.SetPrimary("ייצא " + n + " קבצים + ZIP", chk.Errors == 0 || req.Anyway);
                 };
             });
@@ -741,7 +741,7 @@ public static class Forms
     public static TaskWindow Approve(bool dark, string ruleId, string what, int same, Action<Approval> chose)
     {
         // An unknown rule id leaves r null, and the id itself is shown as the title.
-        Catalog.RuleById.TryGetValue(ruleId, out var r);
+        Core.Catalog.RuleById.TryGetValue(ruleId, out var r);
         return TaskWindow.Simple(dark, null, "תיקון באישור", r?.Title ?? ruleId, null, null, w =>
         {
             w.Add(Theme.Section("מה ישתנה", [Theme.Text(what, 12.5), Theme.Note("בשרטוט: אדום = נמחק או מוחלף, ירוק = מה שיבוא במקומו.")]));

@@ -56,10 +56,10 @@ public sealed class Ctx
     /// </summary>
     public static string FileTitle(FileKind k) => k switch
     {
-        FileKind.Lines => "קו כחול והדפסה",
-        FileKind.Areas => "תאי שטח",
-        FileKind.Points => "ישויות",
-        FileKind.Parcels => "גושים וחלקות",
+        FileKind.Gvul => "קו כחול והדפסה",
+        FileKind.Plan => "תאי שטח",
+        FileKind.Entity => "ישויות",
+        FileKind.Parcel => "גושים וחלקות",
         _ => "מדידה"
     };
 

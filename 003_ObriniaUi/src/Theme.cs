@@ -182,7 +182,7 @@ public static class Theme
     public enum Tone { Plain, Ok, Warn, Error }
 
     /// <summary>שורת מדדים מודגשים (דף סיכום לסוף עיבוד).</summary>
-    public static UIElement Stats(params (string Value, string Label, Tone Tone)[] items)
+    public static FrameworkElement Stats(params (string Value, string Label, Tone Tone)[] items)
     {
         // An empty list still gets one column.
         var g = new UniformGrid { Rows = 1, Columns = Math.Max(1, items.Length), Margin = new Thickness(0, 0, -8, 0) };
