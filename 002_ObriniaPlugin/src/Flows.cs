@@ -12,6 +12,7 @@ using Autodesk.AutoCAD.Runtime;
 using Obrinia.Core;
 using Obrinia.Ui;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
+using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 
 namespace Obrinia.Plugin
 {
@@ -470,7 +471,7 @@ namespace Obrinia.Plugin
                     else if (q.Branch == "parcel") { Cad.MakeParcel(tr, db, pl, q.ParcelNo, q.Lot, q.Suffix, q.LegalArea, c.Plan.Scale); Say(ed, "חלקה " + q.ParcelNo + " בגוש " + q.Lot + " נוספה."); }
                     else
                     {
-                        LayerSpec spec = Catalog.Layer(FileKind.Topo, q.Layer);
+                        LayerSpec spec = Core.Catalog.Layer(FileKind.Entity, q.Layer);
                         // A layer with no catalogue entry is treated as a polygon layer and must
                         // be closed.
                         bool isLine = spec != null && spec.Kind == LayerKind.Line;
@@ -620,7 +621,7 @@ namespace Obrinia.Plugin
                         if (pr.Ids.Count == 0 || pr.Box == null) { Cad.ErasePreview(db, pr.Ids); ++keptForApproval; continue; }
                         // Cancel is the default, so closing the approval dialog without a choice
                         // stops the loop like Cancel.
-                        Approval choice = Approval.Cancel;
+                        Approval choice = Approval.Stop;
                         try
                         {
                             Cad.ZoomTo(doc.Editor, pr.Box.Value);
@@ -632,7 +633,7 @@ namespace Obrinia.Plugin
                         finally { Cad.ErasePreview(db, pr.Ids); }
                         // Cancel ends the whole loop. The remaining rows are neither applied nor
                         // counted as skipped.
-                        if (choice == Approval.Cancel) break;
+                        if (choice == Approval.Stop) break;
                         if (choice == Approval.Skip) { ++keptForApproval; continue; }
                         if (choice == Approval.All) allowed.Add(f.RuleId);
                         bool wasLocked; string done1 = Cad.Apply(db, f, out wasLocked); if (done1 != null) done.Add(done1); if (wasLocked) ++locked;
@@ -681,7 +682,7 @@ namespace Obrinia.Plugin
                 Host.ShowModal(Forms.Report(c, "ייצוא להגשה", "נשמרו " + r.Files.Count + " קבצים" + (r.Zip != null ? " ו-ZIP" : ""), "export",
                     "מעלים את ה-ZIP במערכת: «הזנת התכנית › קליטת קבצי תשריט מצב מוצע» (SI120). הבדיקה בשרת לוקחת כיום.",
                     new[] { (r.Files.Count.ToString(), "קובצי DWG", Theme.Tone.Ok), (r.Zip != null ? "1" : "0", "ZIP שטוח", Theme.Tone.Ok),
-                            (c.LastCheck.Errors.ToString(), "שגיאות בבדיקה", c.LastCheck.Errors > 0 ? Theme.Tone.Bad : Theme.Tone.Ok) },
+                            (c.LastCheck.Errors.ToString(), "שגיאות בבדיקה", c.LastCheck.Errors > 0 ? Theme.Tone.Error : Theme.Tone.Ok) },
                     "הקבצים", r.Files.Select(Path.GetFileName).Concat(r.Zip != null ? new[] { Path.GetFileName(r.Zip) } : new string[0]).Concat(r.Notes),
                     old.Count > 0 ? "גרסת הקובץ לא 2004: " + string.Join(", ", old) : null,
                     "פתח את התיקייה", delegate { Host.OpenUrl(q.Folder); }));
