@@ -278,7 +278,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";
         internal List<long> entities = new List<long>();
-        internal bool xref;
+        internal bool xref = false;
         internal Point3d origin;
 
         public Point3d Origin { get => origin; set => origin = value; }
