@@ -69,7 +69,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             for (; t != null && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(Fields))
-                    if ((f.Attributes & FieldAttributes.NotSerialized) == 0) yield return f;
+                    if (!f.IsDefined(typeof(NonSerializedAttribute), false)) yield return f;
         }
 
         static JsonObject Obj(object o)
