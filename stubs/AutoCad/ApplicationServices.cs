@@ -36,14 +36,17 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public int Count => docs.Count;
 
         /// <summary>A new, empty drawing, made the active one.</summary>
-        public Document Add(string templateFileName) => Take(new Document("Drawing" + ++made + ".dwg", new Database(true, false)));
+        public Document Add(string templateFileName)
+        {
+            lock (docs) return Take(new Document("Drawing" + ++made + ".dwg", new Database(true, false)));
+        }
 
         /// <summary>A drawing read from its file, made the active one.</summary>
         public Document Open(string fileName)
         {
             var db = new Database(false, true);
             db.ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, true, "");
-            return Take(new Document(Path.GetFullPath(fileName), db));
+            lock (docs) return Take(new Document(Path.GetFullPath(fileName), db));
         }
 
         Document Take(Document d) { docs.Add(d); MdiActiveDocument = d; return d; }
