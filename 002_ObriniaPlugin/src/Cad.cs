@@ -262,7 +262,8 @@ namespace Obrinia.Plugin
                     {
                         Point3d v = p3.GetPointAtParameter(i);
                         p.Vertices.Add(new Vertex(v.X, v.Y, 0, v.Z));
-                        pts.Add(v);
+                        p.Points.Add(P(v));
+                        p.MaxAbsZ = Math.Max(p.MaxAbsZ, Math.Abs(v.Z));
                     }
                     c = p;
                     break;
@@ -291,16 +292,15 @@ namespace Obrinia.Plugin
                     break;
                 case Hatch h:
                     c = new Core.Entity();
-                    pts.AddRange(h.GeometricExtents is var x ? new[] { x.MinPoint, x.MaxPoint } : new Point3d[0]);
+                    if (h.NumberOfLoops > 0) { Extents3d x = h.GeometricExtents; pts.Add(x.MinPoint); pts.Add(x.MaxPoint); }
                     break;
                 default: c = new Core.Entity(); break;
             }
             foreach (Point3d q in pts)
             {
-                if (!(c is Core.Polyline)) c.Points.Add(P(q));
+                c.Points.Add(P(q));
                 c.MaxAbsZ = Math.Max(c.MaxAbsZ, Math.Abs(q.Z));
             }
-            if (c is Core.Polyline cp) { cp.Points.Clear(); cp.Points.AddRange(cp.Vertices.Select(v => new Pt(v.X, v.Y))); }
             c.Type = e.ObjectId.ObjectClass.DxfName;
             c.Handle = e.Handle.ToString();
             c.Layer = e.Layer;
