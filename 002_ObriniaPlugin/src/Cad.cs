@@ -87,6 +87,14 @@ namespace Obrinia.Plugin
             e.Layer = layer;
         }
 
+        /// <summary>A new polyline through the points, straight from one to the next.</summary>
+        static Polyline Poly(IEnumerable<Pt> pts, bool closed)
+        {
+            var pl = new Polyline { Closed = closed };
+            foreach (Pt p in pts) pl.AddVertexAt(pl.NumberOfVertices, new Point2d(p.X, p.Y), 0, 0, 0);
+            return pl;
+        }
+
         static AcEntity Add(Transaction tr, Database db, AcEntity e)
         {
             ModelSpace(tr, db, OpenMode.ForWrite).AppendEntity(e);
@@ -319,8 +327,8 @@ namespace Obrinia.Plugin
             {
                 if (f.Shape != null && f.Shape.Count >= 3)
                 {
-                    var pl = new Polyline { Layer = Files.CheckLayer, Closed = true };
-                    for (int i = 0; i < f.Shape.Count; i++) pl.AddVertexAt(i, new Point2d(f.Shape[i].X, f.Shape[i].Y), 0, 0, 0);
+                    Polyline pl = Poly(f.Shape, true);
+                    pl.Layer = Files.CheckLayer;
                     Add(tr, db, pl);
                 }
                 else if (f.X.HasValue && f.Y.HasValue)

@@ -63,8 +63,9 @@ namespace Obrinia.Plugin
                 foreach (var (lines, color) in new[] { (red, 1), (green, 3) })
                     foreach (List<Point3d> pts in lines.Where(l => l.Count > 0))
                     {
-                        var pl = new Polyline { Layer = Files.PreviewLayer, ColorIndex = color };
-                        for (int i = 0; i < pts.Count; i++) pl.AddVertexAt(i, new Point2d(pts[i].X, pts[i].Y), 0, 0, 0);
+                        Polyline pl = Poly(pts.Select(P), false);
+                        pl.Layer = Files.PreviewLayer;
+                        pl.ColorIndex = color;
                         p.Ids.Add(Add(tr, db, pl).ObjectId);
                         Extents3d x = pl.GeometricExtents;
                         if (p.Box == null) p.Box = x; else { Extents3d b = p.Box.Value; b.AddExtents(x); p.Box = b; }
@@ -183,9 +184,7 @@ namespace Obrinia.Plugin
                 case Spline _:
                     var c2 = (Curve)e;
                     bool closed = c2.StartPoint.GetDistanceTo(c2.EndPoint) < 1e-9;
-                    List<Pt> pts = Fixes.Flat(Fixes.Sample(t => P(c2.GetPointAtParameter(t)), c2.StartParam, c2.EndParam, O.ArcChordTolerance), closed);
-                    for (int i = 0; i < pts.Count; i++) pl.AddVertexAt(i, new Point2d(pts[i].X, pts[i].Y), 0, 0, 0);
-                    pl.Closed = closed;
+                    pl = Poly(Fixes.Flat(Fixes.Sample(t => P(c2.GetPointAtParameter(t)), c2.StartParam, c2.EndParam, O.ArcChordTolerance), closed), closed);
                     break;
                 default: return null;
             }
@@ -207,9 +206,9 @@ namespace Obrinia.Plugin
                 return "הפוליליין הונח בגובה 0";
             }
             if (!(e is Polyline3d p3)) return null;
-            var pl = new Polyline { Layer = p3.Layer, Closed = p3.Closed };
             int n = (int)Math.Round(p3.Closed ? p3.EndParam : p3.EndParam + 1);
-            for (int i = 0; i < n; i++) { Point3d v = p3.GetPointAtParameter(i); pl.AddVertexAt(i, new Point2d(v.X, v.Y), 0, 0, 0); }
+            Polyline pl = Poly(Enumerable.Range(0, n).Select(i => P(p3.GetPointAtParameter(i))), p3.Closed);
+            pl.Layer = p3.Layer;
             made.Add(Add(tr, db, pl));
             p3.UpgradeOpen(); p3.Erase();
             return "POLYLINE תלת-ממדי הומר לפוליליין שטוח";

@@ -53,6 +53,31 @@ namespace Obrinia.Tests
         public static string Setup(Database db, string number = "101-1", int scale = 500) =>
             Cad.Setup(db, Path.Combine(AppContext.BaseDirectory, "support"), new PlanInfo { Number = number, Scale = scale });
 
+        /// <summary>A surveyor's file, saved by the stand-in.</summary>
+        public static string Survey(string dir, string name)
+        {
+            var path = Path.Combine(dir, name);
+            var db = NewDb();
+            In(db, tr => Rect(tr, db, "M1211", X, Y, X + 1, Y + 1));
+            db.SaveAs(path, DwgVersion.AC1800);
+            return path;
+        }
+
+        /// <summary>A set-up plan with the surveyor's file attached, a blue line, and a numbered frame over it.</summary>
+        public static Database Planned(string surveyFile)
+        {
+            var db = NewDb();
+            Setup(db);
+            In(db, tr =>
+            {
+                var p = Cad.ReadPlan(tr, db); p.SurveyFile = surveyFile; Cad.WritePlan(tr, db, p);
+                Rect(tr, db, "pgvul1", X, Y, X + 100, Y + 100);
+                Cad.AddFrame(tr, db, new FrameRect(X - 50, Y - 50, X + 150, Y + 150), 500, 0);
+                Cad.NumberPages(tr, db, "hadpasa", "hadpasa");
+            });
+            return db;
+        }
+
         public static T[] All<T>(Transaction tr, Database db, string layer = null) where T : DBObject =>
             Cad.ModelSpace(tr, db, OpenMode.ForRead).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>()
                 .Where(e => layer == null || e is Autodesk.AutoCAD.DatabaseServices.Entity x && x.Layer.Equals(layer, StringComparison.OrdinalIgnoreCase)).ToArray();

@@ -28,19 +28,9 @@ namespace Obrinia.Tests
         [Fact]
         public void Check_reads_the_live_drawing_and_the_surveyor_file_and_marks_the_findings()
         {
-            var survey = Path.Combine(CheckerTests.NewDir(), "survey_77.dwg");
-            var sdb = NewDb();
-            In(sdb, tr => Rect(tr, sdb, "M1211", X, Y, X + 1, Y + 1));
-            sdb.SaveAs(survey, DwgVersion.AC1800);
-
-            var db = NewDb();
-            Setup(db);
+            var db = Planned(Survey(CheckerTests.NewDir(), "survey_77.dwg"));
             In(db, tr =>
             {
-                var p = Cad.ReadPlan(tr, db); p.SurveyFile = survey; Cad.WritePlan(tr, db, p);
-                Rect(tr, db, "pgvul1", X, Y, X + 100, Y + 100);
-                Cad.AddFrame(tr, db, new FrameRect(X - 50, Y - 50, X + 150, Y + 150), 500, 0);
-                Cad.NumberPages(tr, db, "hadpasa", "hadpasa");
                 // two cells with one number, and one outside the blue line
                 Cad.MakeCell(tr, db, Rect(tr, db, "0", X, Y, X + 50, Y + 100), "1", 10, 500);
                 Cad.MakeCell(tr, db, Rect(tr, db, "0", X + 50, Y, X + 100, Y + 100), "1", 10, 500);

@@ -13,25 +13,11 @@ namespace Obrinia.Tests
     /// <summary>MVTEXPORT on the stand-in, as Flows.Export joins it.</summary>
     public class ExportTests
     {
-        static string Survey(string dir, string name)
-        {
-            var path = Path.Combine(dir, name);
-            var db = NewDb();
-            In(db, tr => Rect(tr, db, "M1211", X, Y, X + 1, Y + 1));
-            db.SaveAs(path, DwgVersion.AC1800);
-            return path;
-        }
-
         static Database Drawing(string surveyFile)
         {
-            var db = NewDb();
-            Setup(db);
+            var db = Planned(surveyFile);
             In(db, tr =>
             {
-                var p = Cad.ReadPlan(tr, db); p.SurveyFile = surveyFile; Cad.WritePlan(tr, db, p);
-                Rect(tr, db, "pgvul1", X, Y, X + 100, Y + 100);
-                Cad.AddFrame(tr, db, new FrameRect(X - 50, Y - 50, X + 150, Y + 150), 500, 0);
-                Cad.NumberPages(tr, db, "hadpasa", "hadpasa");
                 Cad.MakeCell(tr, db, Rect(tr, db, "0", X, Y, X + 100, Y + 100), "1", 10, 500);
                 Cad.Colors(tr, db, true);
                 Poly(tr, db, "likb", false, X, Y, X + 10, Y);
