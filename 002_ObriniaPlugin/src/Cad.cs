@@ -250,6 +250,10 @@ namespace Obrinia.Plugin
             return d;
         }
 
+        /// <summary>The 3D polyline's vertices, one at each whole parameter.</summary>
+        static IEnumerable<Point3d> Vertices(Polyline3d p3) =>
+            Enumerable.Range(0, (int)Math.Round(p3.Closed ? p3.EndParam : p3.EndParam + 1)).Select(i => p3.GetPointAtParameter(i));
+
         static string StyleName(Transaction tr, ObjectId style) =>
             style.IsNull ? "STANDARD" : ((TextStyleTableRecord)tr.GetObject(style, OpenMode.ForRead)).Name;
 
@@ -265,10 +269,8 @@ namespace Obrinia.Plugin
                     break;
                 case Polyline3d p3:
                     var p = new Core.Polyline { ClosedFlag = p3.Closed, Is3D = true };
-                    int n = (int)Math.Round(p3.Closed ? p3.EndParam : p3.EndParam + 1);
-                    for (int i = 0; i < n; i++)
+                    foreach (Point3d v in Vertices(p3))
                     {
-                        Point3d v = p3.GetPointAtParameter(i);
                         p.Vertices.Add(new Vertex(v.X, v.Y, 0, v.Z));
                         p.Points.Add(P(v));
                         p.MaxAbsZ = Math.Max(p.MaxAbsZ, Math.Abs(v.Z));

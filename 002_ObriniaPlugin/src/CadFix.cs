@@ -84,7 +84,8 @@ namespace Obrinia.Plugin
             }
         }
 
-        static AcEntity Find(Transaction tr, Database db, Finding f) =>
+        /// <summary>The entity the finding's handle names in this drawing, or null.</summary>
+        public static AcEntity Find(Transaction tr, Database db, Finding f) =>
             long.TryParse(f.Handle, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long h) && db.TryGetObjectId(new Handle(h), out ObjectId id)
                 ? tr.GetObject(id, OpenMode.ForRead) as AcEntity : null;
 
@@ -206,8 +207,7 @@ namespace Obrinia.Plugin
                 return "הפוליליין הונח בגובה 0";
             }
             if (!(e is Polyline3d p3)) return null;
-            int n = (int)Math.Round(p3.Closed ? p3.EndParam : p3.EndParam + 1);
-            Polyline pl = Poly(Enumerable.Range(0, n).Select(i => P(p3.GetPointAtParameter(i))), p3.Closed);
+            Polyline pl = Poly(Vertices(p3).Select(P), p3.Closed);
             pl.Layer = p3.Layer;
             made.Add(Add(tr, db, pl));
             p3.UpgradeOpen(); p3.Erase();

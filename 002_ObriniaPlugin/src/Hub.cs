@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -91,8 +90,7 @@ namespace Obrinia.Plugin
             using (doc.LockDocument())
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
-                if (!Flows.IsAttached(r.F.File) && long.TryParse(r.F.Handle, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long h)
-                    && doc.Database.TryGetObjectId(new Handle(h), out ObjectId id) && tr.GetObject(id, OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Entity e)
+                if (!Flows.IsAttached(r.F.File) && Cad.Find(tr, doc.Database, r.F) is Autodesk.AutoCAD.DatabaseServices.Entity e)
                     box = e.GeometricExtents;
                 tr.Commit();
             }
