@@ -285,9 +285,10 @@ namespace Obrinia.Core
         static void AddXY(Entity e, List<G> b, string type)
         {
             // These types keep only code 10, since their other x codes are vectors rather than
-            // points. DIMENSION keeps its definition points 10, 11 and 13 to 16.
+            // points. DIMENSION keeps its definition points 10, 11 and 13 to 16, and SPLINE its
+            // control and fit points 10 and 11, not its start and end tangents 12 and 13.
             var codes = type == "MTEXT" || type == "ELLIPSE" || type == "RAY" || type == "XLINE" ? new[] { 10 }
-                      : type == "DIMENSION" ? new[] { 10, 11, 13, 14, 15, 16 } : null;
+                      : type == "DIMENSION" ? new[] { 10, 11, 13, 14, 15, 16 } : type == "SPLINE" ? new[] { 10, 11 } : null;
             // A HATCH's first x/y pair is its elevation point rather than a boundary vertex, so it
             // is skipped once.
             bool hatch = type == "HATCH";

@@ -47,6 +47,10 @@ namespace Obrinia.Tests
             Assert.Equal(new[] { 0.0, 4 }, pl.Vertices.Select(v => v.X));
             Assert.Equal(0.5, pl.Vertices[0].Bulge);
             Assert.Equal(5, pl.MaxAbsZ);
+            // a spline's start tangent (12, 22, 32) is a direction, not a point
+            var sp = Read(new Dxf().Entity("SPLINE", "pcell", 12, 0.6, 22, 0.8, 32, 0.9, 10, 1, 20, 2, 30, 0, 11, 3, 21, 4, 31, 0), Encoding.UTF8).Entities.Single();
+            Assert.Equal(new[] { (1.0, 2.0), (3.0, 4.0) }, sp.Points.Select(p => (p.X, p.Y)));
+            Assert.Equal(0, sp.MaxAbsZ);
         }
 
         [Fact]
