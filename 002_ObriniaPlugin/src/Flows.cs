@@ -223,8 +223,8 @@ namespace Obrinia.Plugin
                     Polyline pl;
                     if (id.IsNull)
                     {
-                        pl = new Polyline { Layer = layer };
                         Cad.Layer(tr, db, layer, 7);
+                        pl = new Polyline { Layer = layer };
                         pl.Layer = layer;
                         for (int i = 0; i < v.Count; i++) pl.AddVertexAt(i, v[i], 0, 0, 0);
                         Cad.ModelSpace(tr, db, OpenMode.ForWrite).AppendEntity(pl); tr.AddNewlyCreatedDBObject(pl, true);
