@@ -149,7 +149,7 @@ public static class Forms
                 var fn = (TextBlock)((Grid)item).Children[1];
                 var k = (FileKind)fn.Tag!;
                 // An empty plan number falls back to the sanitized drawing name.
-                fn.Text = Files.FileName(k, num.Text.Trim().Length > 0 ? num.Text : Files.SafeName(ctx.DrawingName));
+                fn.Text = Files.FileName(k, num.Text.Trim().Length > 0 ? num.Text.Trim() : Files.SafeName(ctx.DrawingName));
             }
             // Counts official layers of the first four kinds in Files.Order, skipping those with
             // status "ignore". The fifth kind does not add to this figure.

@@ -27,6 +27,7 @@ public sealed class TaskWindow : Window
     public Func<string?>? Check;
     public Action? Accept;
     public Action? Second;
+    private Action? helpOpen;
 
     private readonly string? animDir;
     private readonly Grid header = new() { Height = 250 };
@@ -117,6 +118,7 @@ public sealed class TaskWindow : Window
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         help = Theme.Styled<Button>(new Button { VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed }, "Link");
+        help.Click += (_, _) => helpOpen?.Invoke();
         footer.Children.Add(help);
 
         var right = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
@@ -222,6 +224,8 @@ public sealed class TaskWindow : Window
         help.Visibility = Visibility.Collapsed;
         error.Visibility = Visibility.Collapsed;
         primary.IsEnabled = true;
+        primary.Content = "אישור";
+        SetCancel("ביטול");
         var def = branches.FirstOrDefault(b => b.Key == key);
         SetAnim(def?.Anim ?? defaultAnim);
         buildBranch?.Invoke(this, key!);
@@ -248,7 +252,7 @@ public sealed class TaskWindow : Window
     {
         help.Content = new TextBlock { Text = text, FontSize = 11.5 };
         help.Visibility = Visibility.Visible;
-        help.Click += (_, _) => open?.Invoke();
+        helpOpen = open;
     }
 
     public void ShowError(string? text)
@@ -316,6 +320,7 @@ public sealed class TaskWindow : Window
         // branches that share an animation do not restart the video.
         if (id is null || id == anim) return;
         anim = id;
+        header.Visibility = Visibility.Visible;
         still.Source = Theme.Png(animDir, id);
         if (media is not null)
         {
