@@ -64,12 +64,12 @@ namespace Obrinia.Core
 
         // ───────────── tokenizer ─────────────
 
-        sealed class G { public int Code; public string Val; }
+        sealed class Pair { public int Code; public string Val; }
 
-        static List<G> Pairs(string text)
+        static List<Pair> Pairs(string text)
         {
             var lines = text.Split('\n');
-            var g = new List<G>(lines.Length / 2);
+            var g = new List<Pair>(lines.Length / 2);
             // Lines pair as code then value, and a trailing odd line is ignored. The code is
             // trimmed of padding and '\r', but the value only loses its '\r', so leading spaces in
             // text survive.
@@ -77,14 +77,14 @@ namespace Obrinia.Core
             {
                 if (!int.TryParse(lines[i].Trim(), out var code))
                     throw new InvalidDataException($"DXF: bad group code at line {i + 1}");
-                g.Add(new G { Code = code, Val = lines[i + 1].TrimEnd('\r') });
+                g.Add(new Pair { Code = code, Val = lines[i + 1].TrimEnd('\r') });
             }
             return g;
         }
 
         // ───────────── DOM ─────────────
 
-        static Drawing Parse(List<G> g, FileKind kind)
+        static Drawing Parse(List<Pair> g, FileKind kind)
         {
             var d = new Drawing { Kind = kind };
             int i = 0;
@@ -114,7 +114,7 @@ namespace Obrinia.Core
             return d;
         }
 
-        static void Header(List<G> g, int i, int end, Drawing d)
+        static void Header(List<Pair> g, int i, int end, Drawing d)
         {
             for (; i < end; i++)
             {
@@ -133,7 +133,7 @@ namespace Obrinia.Core
         }
 
         /// <summary>Split a SECTION..ENDSEC token stream into (name, group-codes-after-name) records.</summary>
-        static IEnumerable<(string name, List<G> body)> Objects(List<G> g, int i, int end)
+        static IEnumerable<(string name, List<Pair> body)> Objects(List<Pair> g, int i, int end)
         {
             while (i < end)
             {
@@ -153,11 +153,11 @@ namespace Obrinia.Core
         /// Only the first group with the code counts. Int and Dbl fall back to the default when the
         /// code is absent or does not parse.
         /// </summary>
-        static string Str(List<G> b, int code) { foreach (var e in b) if (e.Code == code) return e.Val; return null; }
-        static int Int(List<G> b, int code, int def) => int.TryParse(Str(b, code)?.Trim(), out var v) ? v : def;
-        static double Dbl(List<G> b, int code, double def = 0) => double.TryParse(Str(b, code)?.Trim(), NumberStyles.Float, Inv, out var v) ? v : def;
+        static string Str(List<Pair> b, int code) { foreach (var e in b) if (e.Code == code) return e.Val; return null; }
+        static int Int(List<Pair> b, int code, int def) => int.TryParse(Str(b, code)?.Trim(), out var v) ? v : def;
+        static double Dbl(List<Pair> b, int code, double def = 0) => double.TryParse(Str(b, code)?.Trim(), NumberStyles.Float, Inv, out var v) ? v : def;
 
-        static void Tables(List<G> g, int i, int end, Drawing d)
+        static void Tables(List<Pair> g, int i, int end, Drawing d)
         {
             foreach (var (name, b) in Objects(g, i, end))
             {
@@ -179,7 +179,7 @@ namespace Obrinia.Core
             }
         }
 
-        static void Blocks(List<G> g, int i, int end, Drawing d)
+        static void Blocks(List<Pair> g, int i, int end, Drawing d)
         {
             BlockDef cur = null;
             foreach (var (name, b) in Objects(g, i, end))
@@ -197,7 +197,7 @@ namespace Obrinia.Core
             }
         }
 
-        static void Entities(List<G> g, int i, int end, List<Entity> list)
+        static void Entities(List<Pair> g, int i, int end, List<Entity> list)
         {
             Entity open = null;          // POLYLINE header or body INSERT that absorbs SEQEND/VERTEX
             foreach (var (type, b) in Objects(g, i, end))
@@ -233,7 +233,7 @@ namespace Obrinia.Core
         }
 
         /// <summary>Build the typed entity. Generic ones keep just layer/color/handle and every x/y in the group.</summary>
-        static Entity Make(string type, List<G> b)
+        static Entity Make(string type, List<Pair> b)
         {
             Entity e;
             switch (type)
@@ -257,8 +257,8 @@ namespace Obrinia.Core
                     e = new Polyline { ClosedFlag = (flags & 1) != 0, Is3D = (flags & (8 | 16 | 64)) != 0,
                                        MaxAbsZ = Math.Abs(Dbl(b, 30)) };
                     break;
-                case "INSERT": e = new Insert { Name = Str(b, 2) ?? "", X = Dbl(b, 10), Y = Dbl(b, 20), Rotation = Dbl(b, 50) };
-                               ((Insert)e).Points.Add(((Insert)e).At); break;
+                case "INSERT": var ins = new Insert { Name = Str(b, 2) ?? "", X = Dbl(b, 10), Y = Dbl(b, 20), Rotation = Dbl(b, 50) };
+                               ins.Points.Add(ins.At); e = ins; break;
                 case "TEXT":
                 case "MTEXT":
                     var sb = new StringBuilder();
@@ -282,7 +282,7 @@ namespace Obrinia.Core
         }
 
         /// <summary>Every x in a group is followed by its y (11..18 → 21..28 elsewhere); pair them.</summary>
-        static void AddXY(Entity e, List<G> b, string type)
+        static void AddXY(Entity e, List<Pair> b, string type)
         {
             // These types keep only code 10, since their other x codes are vectors rather than
             // points. DIMENSION keeps its definition points 10, 11 and 13 to 16, and SPLINE its
@@ -316,8 +316,7 @@ namespace Obrinia.Core
         {
             // Exactly four hex digits become one UTF-16 char, e.g. \U+0041 gives "A". Only an
             // uppercase U matches.
-            s = UniEsc.Replace(s, m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-            return s;
+            return UniEsc.Replace(s, m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
         }
 
         /// <summary>

@@ -15,11 +15,13 @@ public static class HebrewFix
     /// Code page 1255 may be unavailable; the catch keeps the byte-code map alone.
     /// </summary>
     static Dictionary<char,char> Build(){ var m=new Dictionary<char,char>(); var bytes=Enumerable.Range(128,27).Select(i=>(byte)i).ToArray();for(int i=0;i<27;i++) m[(char)(128+i)]=(char)('א'+i); try{var s=System.Text.Encoding.GetEncoding(1255).GetString(bytes);for(int i=0;i<27 && i<s.Length;i++) if(s[i]!='?' && !m.ContainsKey(s[i])) m[s[i]]=(char)('א'+i);}catch{} return m; }
+    public static bool LooksDos(string s)=>s!=null&&!Heb.IsMatch(s)&&s.Count(Map.ContainsKey)>=3;
     /// <summary>
     /// Reverses the whole string, then reverses each digit run back, so numbers like 12.5 keep
     /// their reading order. Null, empty or Hebrew-free input is returned unchanged.
     /// </summary>
-    public static bool LooksDos(string s)=>s!=null&&!Heb.IsMatch(s)&&s.Count(Map.ContainsKey)>=3; public static string ToStored(string logical){if(string.IsNullOrEmpty(logical)||!Heb.IsMatch(logical))return logical; var a=logical.ToCharArray();Array.Reverse(a);return Number.Replace(new string(a),m=>{var d=m.Value.ToCharArray();Array.Reverse(d);return new string(d);});} public static string Printed(string stored)=>ToStored(stored);
+    public static string ToStored(string logical){if(string.IsNullOrEmpty(logical)||!Heb.IsMatch(logical))return logical; var a=logical.ToCharArray();Array.Reverse(a);return Number.Replace(new string(a),m=>{var d=m.Value.ToCharArray();Array.Reverse(d);return new string(d);});}
+    public static string Printed(string stored)=>ToStored(stored);
     public static string DosToWindows(string s)=>LooksDos(s)?new string(s.Select(c=>Map.TryGetValue(c,out var b)?b:c).ToArray()):s;
     /// <summary>
     /// Logical order only if some word ends in a final letter and none starts with one or ends in a

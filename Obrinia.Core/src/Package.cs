@@ -16,7 +16,7 @@ public static class Package {
     public static readonly Regex NameRx = new(@"^(gvul|plan|entity|survey|parcel)_[A-Za-z0-9_\-]+\.dwg$", RegexOptions.IgnoreCase);
     private static readonly Regex KindRx = new(@"^(gvul|plan|entity|survey|parcel)", RegexOptions.IgnoreCase);
 
-    private static readonly System.Collections.Generic.Dictionary<string, string> VersionNames = new()
+    private static readonly Dictionary<string, string> VersionNames = new()
     {
         ["AC1009"] = "R11/12", ["AC1012"] = "R13", ["AC1014"] = "R14", ["AC1015"] = "2000",
         ["AC1018"] = "2004-2006", ["AC1021"] = "2007-2009", ["AC1024"] = "2010-2012",
@@ -42,7 +42,7 @@ public static class Package {
     /// <summary>Load and check a folder or a .zip of a full submission.</summary>
     public static Submission Load(string path, List<Finding> findings)
     {
-        void dc(string rule, string file, string? detail = null, Severity? sev = null)
+        void Add(string rule, string file, string? detail = null, Severity? sev = null)
         {
             var info = Catalog.RuleById[rule];
             findings.Add(new Finding
@@ -64,17 +64,17 @@ public static class Package {
         {
             dir = Path.GetDirectoryName(Path.GetFullPath(path))!;
             if (!Regex.IsMatch(label, @"^[A-Za-z0-9_.\-]+\.zip$"))
-                dc("ZIP-01", label, label);
+                Add("ZIP-01", label, label);
             try
             {
                 // Encryption is checked on the raw bytes, and the whole zip is read into memory to
                 // do it.
-                if (Encrypted(File.ReadAllBytes(path))) dc("ZIP-04", label);
-                using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+                if (Encrypted(File.ReadAllBytes(path))) Add("ZIP-04", label);
+                using var zip = ZipFile.OpenRead(path);
                 var sub = zip.Entries.Where(e => !e.FullName.EndsWith("/") && !e.FullName.EndsWith("\\")).ToList();
                 if (zip.Entries.Any(e => e.FullName.Contains("/") || e.FullName.Contains("\\")))
-                    dc("CNV-01", label);
-                if (sub.Count == 0) dc("CNV-17", label);
+                    Add("CNV-01", label);
+                if (sub.Count == 0) Add("CNV-17", label);
                 foreach (var e in sub)
                 {
                     // Name is the last path segment, so members in subfolders are checked under
@@ -82,7 +82,7 @@ public static class Package {
                     var name = e.Name;
                     if (!name.EndsWith(".dwg", System.StringComparison.OrdinalIgnoreCase))
                     {
-                        dc("ZIP-02", name, name);
+                        Add("ZIP-02", name, name);
                         continue;
                     }
                     var head = new byte[6];
@@ -98,7 +98,7 @@ public static class Package {
             }
             catch (InvalidDataException ex)
             {
-                dc("CNV-16", label, ex.Message);
+                Add("CNV-16", label, ex.Message);
                 return outp;
             }
         }
@@ -124,24 +124,24 @@ public static class Package {
         fromDxf = Directory.Exists(path) && !Directory.GetFiles(path, "*.dwg").Any();
 
         // 2) the names, the heads, and which role each one is (one file per role)
-        var seen = new System.Collections.Generic.Dictionary<FileKind, string>();   // role -> file name it was seen under
+        var seen = new Dictionary<FileKind, string>();   // role -> file name it was seen under
         foreach (var (name, head) in entries)
         {
             // In DXF mode entries carry .dwg names so that the rules match unchanged, but findings
             // name the .dxf file.
             var dxfName = fromDxf ? Path.ChangeExtension(name, ".dxf") : name;
             if (!NameRx.IsMatch(name))
-                dc("CNV-02", dxfName, dxfName);
+                Add("CNV-02", dxfName, dxfName);
 
             if (!fromDxf)
             {
                 var ver = DwgVersion(head!);
-                if (ver == null) dc("CNV-03", name);
+                if (ver == null) Add("CNV-03", name);
                 else if (ver != "AC1015" && ver != "AC1018")
-                    dc("CNV-05", name, $"{ver} = AutoCAD {(VersionNames.TryGetValue(ver, out var v) ? v : "?")}");
+                    Add("CNV-05", name, $"{ver} = AutoCAD {(VersionNames.TryGetValue(ver, out var v) ? v : "?")}");
             }
             if (Path.GetFileNameWithoutExtension(name).EndsWith("_fix", System.StringComparison.OrdinalIgnoreCase))
-                dc("ZIP-06", dxfName);
+                Add("ZIP-06", dxfName);
 
             // KindRx needs no underscore, so a name that fails NameRx can still get a role and be
             // read.
@@ -151,22 +151,22 @@ public static class Package {
             // read.
             if (seen.ContainsKey(kind.Value))
             {
-                dc("ZIP-03", dxfName, $"{seen[kind.Value]}, {dxfName}");
+                Add("ZIP-03", dxfName, $"{seen[kind.Value]}, {dxfName}");
                 continue;
             }
             seen[kind.Value] = dxfName;
             // For a zip, dir is the folder holding the zip, so the .dxf is looked for beside the
             // zip and not inside it.
             var dxfPath = Path.Combine(dir, Path.ChangeExtension(name, ".dxf"));
-            if (!File.Exists(dxfPath)) dc("XF-02", name);
+            if (!File.Exists(dxfPath)) Add("XF-02", name);
             else
                 try { outp.Add(DxfReader.Read(dxfPath, kind.Value)); }
                 catch (System.Exception ex) when (ex is InvalidDataException or IOException)
-                { dc("XF-02", name, $"קריאת {Path.GetFileName(dxfPath)} נכשלה: {ex.Message}"); }
+                { Add("XF-02", name, $"קריאת {Path.GetFileName(dxfPath)} נכשלה: {ex.Message}"); }
         }
         // the two required roles are gvul and plan
         if (entries.Count > 0 && ((!seen.ContainsKey(FileKind.Gvul)) || (!seen.ContainsKey(FileKind.Plan))))
-            dc("ZIP-05", label, "חסר: " + string.Join(", ",
+            Add("ZIP-05", label, "חסר: " + string.Join(", ",
                 new[] { FileKind.Gvul, FileKind.Plan }.Where(k => !seen.ContainsKey(k)).Select(k => k.ToString().ToLowerInvariant())));
         return outp;
     }
@@ -204,9 +204,9 @@ public static class Package {
     public static void Zip(IEnumerable<string> files, string zipPath)
     {
         if (File.Exists(zipPath)) File.Delete(zipPath);
-        using var z = System.IO.Compression.ZipFile.Open(zipPath, System.IO.Compression.ZipArchiveMode.Create);
+        using var z = ZipFile.Open(zipPath, ZipArchiveMode.Create);
         foreach (var f in files)
-            z.CreateEntryFromFile(f, Path.GetFileName(f), System.IO.Compression.CompressionLevel.Optimal);
+            z.CreateEntryFromFile(f, Path.GetFileName(f), CompressionLevel.Optimal);
     }
 }
 
@@ -315,14 +315,14 @@ public struct FrameRect
     public FrameRect(double x0, double y0, double x1, double y1) { X0 = x0; Y0 = y0; X1 = x1; Y1 = y1; }
     public double W => X1 - X0;
     public double H => Y1 - Y0;
-    public System.Collections.Generic.List<Pt> Ring => new() { new(X0, Y0), new(X1, Y0), new(X1, Y1), new(X0, Y1) };
+    public List<Pt> Ring => new() { new(X0, Y0), new(X1, Y0), new(X1, Y1), new(X0, Y1) };
 }
 
 /// <summary>Frames for a set of rings: one grid centred on their bounding box, keeping the frames that overlap them, top row first.</summary>
 public static class FrameLayout
 {
     public static FrameSize Size(int scale, int size) => Catalog.Frames.FirstOrDefault(f => f.Scale == scale && f.Size == size);
-    public static System.Collections.Generic.List<FrameRect> Layout(IEnumerable<System.Collections.Generic.List<Pt>> rings, double w, double h)
+    public static List<FrameRect> Layout(IEnumerable<List<Pt>> rings, double w, double h)
     {
         var rs = rings.Where(r => r.Count >= 3).ToList();
         if (rs.Count == 0 || w <= 0 || h <= 0) return new();
@@ -335,7 +335,7 @@ public static class FrameLayout
         // at x0 = -150.
         double x0 = (b.MinX + b.MaxX - cols * w) / 2, y0 = (b.MinY + b.MaxY - rows * h) / 2;
         var un = Topo.Union(rs);
-        var outp = new System.Collections.Generic.List<FrameRect>();
+        var outp = new List<FrameRect>();
         // Rows run top down and columns right to left, so frames are listed top row first and
         // right-most first.
         for (int row = rows - 1; row >= 0; row--)
@@ -356,8 +356,8 @@ public static class Files
     public static readonly FileKind[] Order =
         { FileKind.Gvul, FileKind.Plan, FileKind.Entity, FileKind.Parcel, FileKind.Survey };
 
-    private static readonly System.Text.RegularExpressions.Regex SurveyLayer =
-        new(@"^(M\d{3,4}[A-Z]?|HEB_SURVEY|HEB1210|JRIGHT)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+    private static readonly Regex SurveyLayer =
+        new(@"^(M\d{3,4}[A-Z]?|HEB_SURVEY|HEB1210|JRIGHT)$", RegexOptions.IgnoreCase);
 
     public const string PreviewLayer = "_MVT_PREVIEW";
     public const string CheckLayer = "_MVT_CHECK";
@@ -380,7 +380,7 @@ public static class Files
     {
         // A run of other characters becomes one underscore, so "12/ 345" gives "12_345". An empty
         // result gives "plan".
-        var v = System.Text.RegularExpressions.Regex.Replace((s ?? "").Trim(), @"[^A-Za-z0-9_\-]+", "_").Trim('_');
+        var v = Regex.Replace((s ?? "").Trim(), @"[^A-Za-z0-9_\-]+", "_").Trim('_');
         return v.Length > 0 ? v : "plan";
     }
     public static string FileName(FileKind k, string plan) => k.ToString().ToLowerInvariant() + "_" + SafeName(plan) + ".dwg";
@@ -389,7 +389,7 @@ public static class Files
     public static Submission Split(Drawing all, string plan, List<Entity>? loose = null)
     {
         var outp = new Submission();
-        var by = new System.Collections.Generic.Dictionary<FileKind, List<Entity>>();
+        var by = new Dictionary<FileKind, List<Entity>>();
         foreach (var e in all.Entities)
         {
             // Preview and check layers are dropped, and are not added to loose either.
@@ -428,7 +428,7 @@ public sealed class PlanInfo
 /// Cell numbering: the next free number, renumbering, and label points.
 public static class Cells
 {
-    private static readonly System.Text.RegularExpressions.Regex No = new(@"^(\d+)([A-Za-z]?)$");
+    private static readonly Regex No = new(@"^(\d+)([A-Za-z]?)$");
     public static bool Valid(string? s) => s != null && s.Length <= 4 && No.IsMatch(s);
 
     /// <summary>The next free cell number. The hole range 990-999 is used only on request.</summary>
@@ -436,7 +436,7 @@ public static class Cells
     {
         // Lettered codes count by their digits, so "12A" marks 12 as used. Codes that do not match
         // are ignored.
-        var used = new System.Collections.Generic.HashSet<int>(existing.Select(e => No.Match(e ?? "")).Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)));
+        var used = new HashSet<int>(existing.Select(e => No.Match(e ?? "")).Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)));
         if (hole)
         {
             for (int n = 990; n <= 999; n++) if (!used.Contains(n)) return n.ToString();
@@ -451,17 +451,17 @@ public static class Cells
     }
 
     /// <summary>Renumber in reading order (rows from the top, right to left); index 999 takes the hole range, lettered codes keep their letter.</summary>
-    public static System.Collections.Generic.List<string> Renumber(IList<(Pt Anchor, int Index, string? Code)> cells)
+    public static List<string> Renumber(IList<(Pt Anchor, int Index, string? Code)> cells)
     {
         var outp = new string[cells.Count];
-        var order = System.Linq.Enumerable.Range(0, cells.Count).ToList();
+        var order = Enumerable.Range(0, cells.Count).ToList();
         // Anchors within one band of height count as one row. For example, 16 cells over Y 0..80
         // give 80 / 4 / 2 = 10. The 1e-6 floor keeps cells that all share one Y from dividing by
         // zero.
         double band = cells.Count < 2 ? 1 : System.Math.Max(1e-6, (cells.Max(c => c.Anchor.Y) - cells.Min(c => c.Anchor.Y)) / System.Math.Max(1, System.Math.Sqrt(cells.Count)) / 2);
         var ordered = order.OrderByDescending(i => System.Math.Floor(cells[i].Anchor.Y / band)).ThenByDescending(i => cells[i].Anchor.X).ToList();
         int cur = 0, hole = 990;
-        var split = new System.Collections.Generic.Dictionary<string, int>();
+        var split = new Dictionary<string, int>();
         foreach (var i in ordered)
         {
             var c = cells[i];
@@ -499,7 +499,7 @@ public static class Cells
         for (int k = 1; k <= 9; k++)
         {
             double y = b.MinY + (b.MaxY - b.MinY) * k / 10.0;
-            var xs = new System.Collections.Generic.List<double>();
+            var xs = new List<double>();
             for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
             {
                 var a = ring[j]; var d = ring[i];

@@ -24,7 +24,7 @@ namespace Obrinia.Core
             var e = s[FileKind.Entity];  if (e != null) EntityFile(ctx, e);
             var v = s[FileKind.Survey];  if (v != null) Survey(ctx, v);
             var l = s[FileKind.Parcel];  if (l != null) Parcel(ctx, l);
-            return ctx.F;
+            return ctx.Findings;
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace Obrinia.Core
 
         private static void General(Ctx c, Drawing d)
         {
-            var o = c.O;
+            var o = c.Options;
             // A null LuPrec does not match "is < 6", so a missing header value raises nothing.
             // INSUNITS may be absent, 0 or 6.
             if (d.LuPrec is < 6) c.Add("GEN-01", d, detail: $"LUPREC={d.LuPrec}");
@@ -162,7 +162,7 @@ namespace Obrinia.Core
 
         private static void PolylineChecks(Ctx c, Drawing d, Polyline p, LayerKind kind)
         {
-            var o = c.O;
+            var o = c.Options;
             if (p.Is3D) c.Add("GEN-09", d, p, "POLYLINE תלת-ממדי או רשת");
             else if (p.MaxAbsZ > 1e-9) c.Add("GEN-09", d, p, $"גובה Z={p.MaxAbsZ:0.###}", sev: Severity.Warning);
 
@@ -195,7 +195,7 @@ namespace Obrinia.Core
                 bool zero = Geo.Area(p) < o.AreaTolerance;
                 // A spike at threshold 0.5 or a total area below AreaTolerance is reported at the
                 // first spike, or at the first vertex when there is none.
-                if (sp.Count > 0 | zero)
+                if (sp.Count > 0 || zero)
                 {
                     var at = sp.Count > 0 ? sp[0] : pts[0];
                     if (pcell) c.Add("INT-05", d, p, at: at);
@@ -299,7 +299,7 @@ namespace Obrinia.Core
         private static void Pieces(Ctx c, string rule, Drawing d, Entity? e, Clipper2Lib.ClipType op,
             Clipper2Lib.PathsD a, Clipper2Lib.PathsD b, string what)
         {
-            foreach (var pc in Topo.Pieces(op, a, b, c.O.AreaTolerance))
+            foreach (var pc in Topo.Pieces(op, a, b, c.Options.AreaTolerance))
                 c.Add(rule, d, e, $"{what}: {pc.Area:0.####} מ\"ר", at: pc.At, shape: pc.Ring);
         }
 
@@ -314,14 +314,14 @@ namespace Obrinia.Core
                 if (!box[i].Overlaps(box[j], 0)) continue;
                 var a = Topo.Paths(new[] { polys[i].r });
                 var b = Topo.Paths(new[] { polys[j].r });
-                var pc = Topo.Pieces(Clipper2Lib.ClipType.Intersection, a, b, c.O.AreaTolerance);
+                var pc = Topo.Pieces(Clipper2Lib.ClipType.Intersection, a, b, c.Options.AreaTolerance);
                 if (pc.Count == 0) continue;
                 var m = pc.Sum(x => x.Area);
                 // When the overlap equals the smaller polygon's area within AreaTolerance, one
                 // polygon lies wholly inside the other, and it is reported under islandRule.
                 // Example: a 100 m² cell inside a 400 m² cell overlaps by 100 m², so it is an
                 // island.
-                if (islandRule != null && Math.Abs(m - Math.Min(Geo.Area(polys[i].p), Geo.Area(polys[j].p))) <= c.O.AreaTolerance)
+                if (islandRule != null && Math.Abs(m - Math.Min(Geo.Area(polys[i].p), Geo.Area(polys[j].p))) <= c.Options.AreaTolerance)
                     c.Add(islandRule, d, polys[i].p, "ידיות " + polys[i].p.Handle + ", " + polys[j].p.Handle, at: pc[0].At, shape: pc[0].Ring);
                 else
                     c.Add(rule, d, polys[i].p, $"עם {polys[j].p.Handle}: {m:0.####} מ\"ר", at: pc[0].At, shape: pc[0].Ring);
@@ -336,7 +336,7 @@ namespace Obrinia.Core
             // islands nested inside a hole are not checked again.
             var t = new Clipper2Lib.PolyTreeD();
             Clipper2Lib.Clipper.BooleanOp(Clipper2Lib.ClipType.Union,
-                Topo.Paths(polys.Select(p => p.r)), null, t, Clipper2Lib.FillRule.NonZero, 4);
+                Topo.Paths(polys.Select(p => p.r)), null, t, Clipper2Lib.FillRule.NonZero, Topo.Precision);
             for (int i = 0; i < t.Count; i++)
             {
                 var outer = t[i];
@@ -345,18 +345,18 @@ namespace Obrinia.Core
                     var h = outer[j].Polygon;
                     var m = Math.Abs(Clipper2Lib.Clipper.Area(h));
                     var shape = h.Select(q => new Pt(q.x, q.y)).ToList();
-                    if (m > c.O.AreaTolerance) c.Add(rule, d, detail: $"{what}: {m:0.####} מ\"ר", at: Geo.Centroid(shape), shape: shape);
+                    if (m > c.Options.AreaTolerance) c.Add(rule, d, detail: $"{what}: {m:0.####} מ\"ר", at: Geo.Centroid(shape), shape: shape);
                 }
             }
         }
 
         private static Clipper2Lib.PathsD GvulUnion(Ctx c)
-            => Topo.Union(c.Polygons(c.S[FileKind.Gvul]!, "pgvul1").Select(p => p.r));
+            => Topo.Union(c.Polygons(c.Submission[FileKind.Gvul]!, "pgvul1").Select(p => p.r));
 
         // ---------- 5. קובץ תכנית ----------
         private static void Gvul(Ctx c, Drawing d)
         {
-            var tol = c.O.PointTolerance;
+            var tol = c.Options.PointTolerance;
             var gvul = c.Polygons(d, "pgvul1");
             Overlaps(c, "GV-01", d, gvul);
             if (d.OnLayer("pgvul2").Any()) c.Add("GV-02", d, d.OnLayer("pgvul2").First());
@@ -407,7 +407,7 @@ namespace Obrinia.Core
 
         private static void Frames(Ctx c, Drawing d, List<(Polyline p, List<Pt> r)> frames, string block, bool print)
         {
-            var tol = c.O.PointTolerance;
+            var tol = c.Options.PointTolerance;
             var bs = d.Inserts(block).ToList();
             var cnt = new int[frames.Count];
             var withPage = new Dictionary<Insert, int>();
@@ -443,7 +443,7 @@ namespace Obrinia.Core
                 bool okScale = Int(b.Get("SCALE"), out var scale) && Catalog.Frames.Any(x => x.Scale == scale);
                 if (!okScale)
                     c.Add("GV-07", d, b, "SCALE=\"" + b.Get("SCALE") + "\"");
-                if (okSize && size == 3) c.Add("GV-09", d, b);
+                if (okSize && size == (int)SizeCode.A3) c.Add("GV-09", d, b);
                 if (print && okScale && scale < 500) c.Add("GV-13", d, b, $"1:{scale}");
 
                 if (okSize && okScale && withPage.TryGetValue(b, out var j))
@@ -477,7 +477,7 @@ namespace Obrinia.Core
         // ---------- 7. תכנית א' ----------
         private static void Plan(Ctx c, Drawing d)
         {
-            var tol = c.O.PointTolerance;
+            var tol = c.Options.PointTolerance;
             var cells = c.Polygons(d, "pcell");
 
             foreach (var b in d.Inserts("cellno").Where(b => Is(b.Layer, "spcellno")))
@@ -544,7 +544,7 @@ namespace Obrinia.Core
             var named = m.Where(x => x.n.Groups[2].Value != "").ToList();
             // Lettered cells must sit inside a pmig polygon of the entity file. With no entity
             // file this is skipped without XF-01.
-            var mig = named.Count == 0 || c.S[FileKind.Entity] == null ? null : c.Polygons(c.S[FileKind.Entity]!, "pmig");
+            var mig = named.Count == 0 || c.Submission[FileKind.Entity] == null ? null : c.Polygons(c.Submission[FileKind.Entity]!, "pmig");
             if (mig != null)
                 foreach (var (b, n) in named)
                     if (Containing(b.At, mig, tol).Count == 0) c.Add("PL-05", d, b, "CELLNO=" + n.Value);
@@ -552,7 +552,7 @@ namespace Obrinia.Core
             Overlaps(c, "INT-24", d, cells, "TOP-02");
 
             if (!c.Need(d, FileKind.Gvul, "כיסוי הקו הכחול בתאי שטח (INT-16/17/20, TOP-01)")) return;
-            var gvul = c.Polygons(c.S[FileKind.Gvul]!, "pgvul1");
+            var gvul = c.Polygons(c.Submission[FileKind.Gvul]!, "pgvul1");
             // A blue-line file with no closed pgvul1 polygon skips all coverage checks silently.
             if (gvul.Count == 0) return;
             var u = GvulUnion(c);
@@ -564,9 +564,9 @@ namespace Obrinia.Core
             // These sums use each polyline's own area, so overlapping cells count twice. Example:
             // cells totalling 1000.5 m² against a 1000 m² blue line exceed a SumTolerance of 0.1.
             double sumCell = cells.Sum(x => Geo.Area(x.p)), sumGV = gvul.Sum(x => Geo.Area(x.p));
-            if (sumCell - sumGV > c.O.SumTolerance)
+            if (sumCell - sumGV > c.Options.SumTolerance)
                 c.Add("INT-16", d, detail: $"תאים {sumCell:0.###} מ\"ר, תכנית {sumGV:0.###} מ\"ר, הפרש {sumCell - sumGV:0.####}");
-            if (sumGV - sumCell > c.O.SumTolerance)
+            if (sumGV - sumCell > c.Options.SumTolerance)
                 c.Add("INT-17", d, detail: $"תאים {sumCell:0.###} מ\"ר, תכנית {sumGV:0.###} מ\"ר, הפרש {sumGV - sumCell:0.####}");
         }
 
@@ -596,11 +596,11 @@ namespace Obrinia.Core
 
             var lines = d.Entities.OfType<Polyline>().Where(p => Catalog.Layer(FileKind.Entity, p.Layer)?.Kind == LayerKind.Line).ToList();
             if (lines.Count == 0 || !c.Need(d, FileKind.Plan, "קו ישות על גבול תא (EN-03)")) return;
-            var cells = c.Polygons(c.S[FileKind.Plan]!, "pcell");
+            var cells = c.Polygons(c.Submission[FileKind.Plan]!, "pcell");
             var boxes = cells.Select(x => Geo.Box.Of(x.r)).ToList();
             foreach (var p in lines)
             {
-                var r = Geo.Flatten(p, c.O.ArcChordTolerance, Geo.IsClosed(p, c.O.PointTolerance));
+                var r = Geo.Flatten(p, c.Options.ArcChordTolerance, Geo.IsClosed(p, c.Options.PointTolerance));
                 if (r.Count < 2) continue;
                 // Vertices plus segment midpoints are sampled. The line is reported only when
                 // every sample lies within 0.5 mm of a boundary of some cell whose box is within 1
@@ -667,7 +667,7 @@ namespace Obrinia.Core
                     // before Options.Today are reported.
                     if (!DateTime.TryParseExact(date, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
                         c.Add("SV-04", d, b, "התאריך \"" + date + "\" לא מתפרש");
-                    else if (dt < c.O.Today.AddYears(-1))
+                    else if (dt < c.Options.Today.AddYears(-1))
                         c.Add("SV-04", d, b, $"תאריך המדידה {dt:dd/MM/yyyy}");
                 }
             }
@@ -676,7 +676,7 @@ namespace Obrinia.Core
             Params(c, d);
 
             if (!c.Need(d, FileKind.Gvul, "כיסוי המדידה סביב הקו הכחול (SV-06)")) return;
-            var gvul = c.Polygons(c.S[FileKind.Gvul]!, "pgvul1");
+            var gvul = c.Polygons(c.Submission[FileKind.Gvul]!, "pgvul1");
             if (gvul.Count == 0) return;
             var gb = Geo.Box.Of(gvul.SelectMany(g => g.r));
             // The 30 m margin is added on every side of the blue-line box.
@@ -693,7 +693,7 @@ namespace Obrinia.Core
 
         private static void Parcel(Ctx c, Drawing d)
         {
-            var tol = c.O.PointTolerance;
+            var tol = c.Options.PointTolerance;
             var gushim = c.Polygons(d, "1601");
             var chalakot = c.Polygons(d, "1602");
             var gushBlocks = d.Inserts("1601").ToList();
@@ -774,7 +774,7 @@ namespace Obrinia.Core
                         Topo.Paths(new[] { ch.r }), guAll, "חלק מחוץ לגושים");
 
             if (!c.Need(d, FileKind.Gvul, "כיסוי הקו הכחול בגושים ובחלקות (INT-06, TOP-07)")) return;
-            if (c.Polygons(c.S[FileKind.Gvul]!, "pgvul1").Count == 0) return;
+            if (c.Polygons(c.Submission[FileKind.Gvul]!, "pgvul1").Count == 0) return;
             var cu = GvulUnion(c);
             Pieces(c, "INT-06", d, null, Clipper2Lib.ClipType.Difference,
                 cu, Topo.Union(chalakot.Select(p => p.r)), "שטח בלי חלקות");
@@ -792,7 +792,7 @@ namespace Obrinia.Core
             var cnt = new int[polys.Count];
             foreach (var b in blocks)
             {
-                var inside = Containing(b.At, polys, c.O.PointTolerance);
+                var inside = Containing(b.At, polys, c.Options.PointTolerance);
                 if (inside.Count == 0) c.Add(orphan, d, b, "בלוק " + b.Name + " שאינו בתוך אף " + what);
                 foreach (var j in inside) cnt[j]++;
             }
@@ -805,13 +805,13 @@ namespace Obrinia.Core
 
         internal sealed class Ctx
         {
-            public readonly Submission S;
-            public readonly ValidationOptions O;
-            public readonly List<Finding> F = new List<Finding>();
+            public readonly Submission Submission;
+            public readonly ValidationOptions Options;
+            public readonly List<Finding> Findings = new List<Finding>();
             private readonly Dictionary<(Drawing d, string layer), List<(Polyline p, List<Pt> r)>> polys =
                 new Dictionary<(Drawing, string), List<(Polyline, List<Pt>)>>();
 
-            public Ctx(Submission s, ValidationOptions o) { S = s; O = o; }
+            public Ctx(Submission s, ValidationOptions o) { Submission = s; Options = o; }
 
             public void Add(string rule, Drawing? d, Entity? e = null, string? detail = null,
                 Pt? at = null, Severity? sev = null, List<Pt>? shape = null)
@@ -821,7 +821,7 @@ namespace Obrinia.Core
                 // The location is the given point, else the entity's first point, else no
                 // coordinates.
                 var p = at ?? (e != null && e.Points.Count > 0 ? e.Points[0] : default(Pt?));
-                F.Add(new Finding
+                Findings.Add(new Finding
                 {
                     RuleId = r.Id, Severity = sev ?? r.Severity,
                     File = d?.FileName ?? "", Handle = e?.Handle ?? "",
@@ -837,15 +837,15 @@ namespace Obrinia.Core
                 // at least three points are kept; open ones were already reported by General.
                 if (!polys.TryGetValue((d, layer), out var r))
                     polys[(d, layer)] = r = d.PolylinesOn(layer)
-                        .Where(p => Geo.IsClosed(p, O.PointTolerance))
-                        .Select(p => (p, Geo.Flatten(p, O.ArcChordTolerance, true)))
+                        .Where(p => Geo.IsClosed(p, Options.PointTolerance))
+                        .Select(p => (p, Geo.Flatten(p, Options.ArcChordTolerance, true)))
                         .Where(x => x.Item2.Count >= 3).ToList();
                 return r;
             }
 
             public bool Need(Drawing d, FileKind other, string what)
             {
-                if (S[other] != null) return true;
+                if (Submission[other] != null) return true;
                 // Each caller adds one XF-01 naming the missing file kind in lower case.
                 Add("XF-01", d, null, what + ": חסר קובץ " + other.ToString().ToLowerInvariant());
                 return false;
