@@ -96,8 +96,8 @@ namespace Obrinia.Plugin
                     var ent = tr.GetObject(id, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
                     // Preview and check-mark geometry is ignored so that it is never counted as a
                     // loose entity.
-                    if (ent == null || ent.Layer.Equals("_MVT_PREVIEW", StringComparison.OrdinalIgnoreCase)
-                        || ent.Layer.Equals("_MVT_CHECK", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (ent == null || ent.Layer.Equals(Files.PreviewLayer, StringComparison.OrdinalIgnoreCase)
+                        || ent.Layer.Equals(Files.CheckLayer, StringComparison.OrdinalIgnoreCase)) continue;
                     FileKind? k = Files.KindOfLayer(ent.Layer);
                     // An entity on a layer that belongs to no submission file counts as loose.
                     if (!k.HasValue) { c.Loose++; continue; }
@@ -210,7 +210,7 @@ namespace Obrinia.Plugin
                 opt.Keywords.Add("C");
                 PromptPointResult r = ed.GetPoint(opt);
                 // Any status other than OK ends drawing, including Enter, Esc and the C keyword.
-                if (r.Status == PromptStatus.Cancel || r.Status == PromptStatus.Keyword || r.Status != PromptStatus.OK) break;
+                if (r.Status != PromptStatus.OK) break;
                 var p = new Point2d(r.Value.X, r.Value.Y);
                 // Clicking back on the start with three or more vertices ends drawing without
                 // adding a duplicate vertex.
@@ -225,7 +225,6 @@ namespace Obrinia.Plugin
                     {
                         Cad.Layer(tr, db, layer, 7);
                         pl = new Polyline { Layer = layer };
-                        pl.Layer = layer;
                         for (int i = 0; i < v.Count; i++) pl.AddVertexAt(i, v[i], 0, 0, 0);
                         Cad.ModelSpace(tr, db, OpenMode.ForWrite).AppendEntity(pl); tr.AddNewlyCreatedDBObject(pl, true);
                         id = pl.ObjectId;
@@ -557,7 +556,7 @@ namespace Obrinia.Plugin
             last[doc.Name] = sum;
             Rows = findings.Select(f => new CheckRow
             {
-                F = f,
+                Finding = f,
                 Fixable = !IsAttached(f.File) && Cad.CanFix(f),   // a file the surveyor brought is never repaired
                 Ask = Fixes.NeedsApproval(f.RuleId),
             }).ToList();
@@ -596,9 +595,9 @@ namespace Obrinia.Plugin
                     var done = new List<string>();
                     int keptForApproval = 0, locked = 0;
                     // Rules that need no approval are applied first, without preview or question.
-                    foreach (CheckRow r in rows.Where(r => !Fixes.NeedsApproval(r.F.RuleId)))
-                    { bool l; string w = Cad.Apply(db, r.F, out l); if (w != null) done.Add(w); if (l) ++locked; }
-                    var propose = rows.Where(r => Fixes.NeedsApproval(r.F.RuleId)).ToList();
+                    foreach (CheckRow r in rows.Where(r => !Fixes.NeedsApproval(r.Finding.RuleId)))
+                    { bool l; string w = Cad.Apply(db, r.Finding, out l); if (w != null) done.Add(w); if (l) ++locked; }
+                    var propose = rows.Where(r => Fixes.NeedsApproval(r.Finding.RuleId)).ToList();
                     // When the current viewport is paper space (CVPORT 1 in a layout), the preview
                     // cannot be zoomed to. Every row needing approval is counted as skipped and
                     // none is applied.
@@ -607,7 +606,7 @@ namespace Obrinia.Plugin
                     var allowed = new HashSet<string>();
                     for (int i = 0; i < propose.Count; i++)
                     {
-                        Finding f = propose[i].F;
+                        Finding f = propose[i].Finding;
                         // After "All", later findings of this rule are applied without a preview
                         // or a question.
                         if (allowed.Contains(f.RuleId)) { bool l; string w = Cad.Apply(db, f, out l); if (w != null) done.Add(w); if (l) ++locked; continue; }
@@ -619,19 +618,19 @@ namespace Obrinia.Plugin
                         // A preview with nothing drawn or no extent cannot be shown for approval.
                         // It is erased and the finding is counted as skipped.
                         if (pr.Ids.Count == 0 || pr.Box == null) { Cad.ErasePreview(db, pr.Ids); ++keptForApproval; continue; }
-                        // Cancel is the default, so closing the approval dialog without a choice
-                        // stops the loop like Cancel.
+                        // Stop is the default, so closing the approval dialog without a choice
+                        // stops the loop.
                         Approval choice = Approval.Stop;
                         try
                         {
                             Cad.ZoomTo(doc.Editor, pr.Box.Value);
                             // The count includes the current row. For example, with rows A, B, A,
                             // A and i = 2, it is 2.
-                            int remaining = propose.Skip(i).Count(x => x.F.RuleId == f.RuleId);
+                            int remaining = propose.Skip(i).Count(x => x.Finding.RuleId == f.RuleId);
                             Host.ShowModal(Forms.Approve(Host.Dark(), f.RuleId, pr.What, remaining, delegate(Approval a) { choice = a; }));
                         }
                         finally { Cad.ErasePreview(db, pr.Ids); }
-                        // Cancel ends the whole loop. The remaining rows are neither applied nor
+                        // Stop ends the whole loop. The remaining rows are neither applied nor
                         // counted as skipped.
                         if (choice == Approval.Stop) break;
                         if (choice == Approval.Skip) { ++keptForApproval; continue; }

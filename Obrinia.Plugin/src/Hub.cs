@@ -29,7 +29,7 @@ namespace Obrinia.Plugin
                 check = new CheckPane(dark);
                 check.Show += Show;
                 check.Fix += r => Fix(new List<CheckRow> { r });
-                check.FixAll += rule => Fix(Flows.Rows.Where(r => r.Fixable && r.F.RuleId == rule).ToList());
+                check.FixAll += rule => Fix(Flows.Rows.Where(r => r.Fixable && r.Finding.RuleId == rule).ToList());
                 check.Recheck += () => Pending(Flows.Pending.Recheck, new List<CheckRow>());
                 check.Clear += () => Pending(Flows.Pending.Clear, new List<CheckRow>());
                 set = new PaletteSet("מבא\"ת", new Guid("6b0d3b7e-54c1-4a57-9d0e-3f1c2a7b8e11"));
@@ -90,12 +90,12 @@ namespace Obrinia.Plugin
             using (doc.LockDocument())
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
-                if (!Flows.IsAttached(r.F.File) && Cad.Find(tr, doc.Database, r.F) is Autodesk.AutoCAD.DatabaseServices.Entity e)
+                if (!Flows.IsAttached(r.Finding.File) && Cad.Find(tr, doc.Database, r.Finding) is Autodesk.AutoCAD.DatabaseServices.Entity e)
                     box = e.GeometricExtents;
                 tr.Commit();
             }
-            if (box == null && r.F.X.HasValue)
-                box = new Extents3d(new Point3d(r.F.X.Value - 5, r.F.Y.Value - 5, 0), new Point3d(r.F.X.Value + 5, r.F.Y.Value + 5, 0));
+            if (box == null && r.Finding.X.HasValue)
+                box = new Extents3d(new Point3d(r.Finding.X.Value - 5, r.Finding.Y.Value - 5, 0), new Point3d(r.Finding.X.Value + 5, r.Finding.Y.Value + 5, 0));
             if (box != null) Cad.ZoomTo(doc.Editor, box.Value);
         }
     }

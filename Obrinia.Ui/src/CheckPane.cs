@@ -18,11 +18,11 @@ public sealed class CheckRow
     /// <summary>
     /// Assumed non-null. File, Severity and RuleId are read from it without a check.
     /// </summary>
-    public Finding F = null!;
+    public Finding Finding = null!;
     public bool Fixable;
     public bool Ask;
 
-    public string File => F.File;
+    public string File => Finding.File;
 }
 
 /// <summary>
@@ -70,8 +70,8 @@ public sealed class CheckPane : UserControl
         open.Clear();
         // Opens the first three error groups in the order they appear in rows, which can differ
         // from the display order set in Fill.
-        foreach (var g in this.rows.Where(r => r.F.Severity == Severity.Error)
-                                   .GroupBy(r => r.File + "|" + r.F.RuleId).Take(3))
+        foreach (var g in this.rows.Where(r => r.Finding.Severity == Severity.Error)
+                                   .GroupBy(r => r.File + "|" + r.Finding.RuleId).Take(3))
             open.Add(g.Key);
         Build();
     }
@@ -94,8 +94,8 @@ public sealed class CheckPane : UserControl
             head.Children.Add(nt);
         }
 
-        int err = rows.Count(r => r.F.Severity == Severity.Error);
-        int warn = rows.Count(r => r.F.Severity == Severity.Warning);
+        int err = rows.Count(r => r.Finding.Severity == Severity.Error);
+        int warn = rows.Count(r => r.Finding.Severity == Severity.Warning);
         // Everything that is neither Error nor Warning counts as a note.
         int info = rows.Count - err - warn;
         var counts = Theme.Stats(("" + err, "שגיאות", err > 0 ? Theme.Tone.Error : Theme.Tone.Ok),
@@ -142,7 +142,7 @@ public sealed class CheckPane : UserControl
         // Only the list is rebuilt here, so toggling a group leaves the header untouched.
         list.Children.Clear();
         // Files are ordered by the smallest Severity value among their rows, then by name.
-        var byFile = rows.GroupBy(r => r.File).OrderBy(g => g.Min(r => (int) r.F.Severity)).ThenBy(g => g.Key);
+        var byFile = rows.GroupBy(r => r.File).OrderBy(g => g.Min(r => (int) r.Finding.Severity)).ThenBy(g => g.Key);
         foreach (var file in byFile)
         {
             var fileHead = Theme.Fg(new TextBlock
@@ -153,15 +153,15 @@ public sealed class CheckPane : UserControl
             }, "Dim");
             list.Children.Add(fileHead);
             // Rule groups are ordered by the severity of their first finding, then by rule id.
-            foreach (var rule in file.GroupBy(r => r.F.RuleId)
-                                     .OrderBy(g => g.First().F.Severity).ThenBy(g => g.Key))
+            foreach (var rule in file.GroupBy(r => r.Finding.RuleId)
+                                     .OrderBy(g => g.First().Finding.Severity).ThenBy(g => g.Key))
                 list.Children.Add(Card(file.Key + "|" + rule.Key, rule.ToList()));
         }
     }
 
     FrameworkElement Card(string key, List<CheckRow> items)
     {
-        Finding f0 = items[0].F;
+        Finding f0 = items[0].Finding;
         // An unknown rule id leaves info null, and the heading falls back to the finding's
         // message.
         Obrinia.Core.Catalog.RuleById.TryGetValue(f0.RuleId, out RuleInfo? info);
@@ -231,19 +231,19 @@ public sealed class CheckPane : UserControl
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        string what = r.F.Message;
+        string what = r.Finding.Message;
         // Drops the rule title the card heading already shows. A title "X" with the message "X.
         // cell 12" leaves "cell 12".
         if (info != null && what.StartsWith(info.Title)) what = what.Substring(info.Title.Length).TrimStart('.', ' ');
         // When nothing is left, shows the entity handle, or "whole file" when there is no handle.
-        if (what.Length == 0) what = r.F.Handle.Length > 0 ? "ישות #" + r.F.Handle : "בכל הקובץ";
+        if (what.Length == 0) what = r.Finding.Handle.Length > 0 ? "ישות #" + r.Finding.Handle : "בכל הקובץ";
         var text = new TextBlock { Text = what, FontSize = 12, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
         grid.Children.Add(text);
 
         var btns = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 0, 0, 0) };
         // A finding has a place when it has a handle or an X coordinate. Without one there is no
         // show button and the text is not clickable.
-        bool hasPlace = r.F.Handle.Length > 0 || r.F.X.HasValue;
+        bool hasPlace = r.Finding.Handle.Length > 0 || r.Finding.X.HasValue;
         if (hasPlace)
         {
             var show = new Button { Content = "הצג", MinWidth = 0, Height = 24, Padding = new Thickness(8, 0, 8, 0), Margin = new Thickness(0, 0, 4, 0) };
