@@ -238,10 +238,6 @@ public sealed class CodePicker : StackPanel
         if (Code == s.Code)
         {
             b.SetResourceReference(Button.BackgroundProperty, "Surface");
-        }
-
-        if (Code == s.Code)
-        {
             b.FontWeight = FontWeights.SemiBold;
         }
 
@@ -275,7 +271,7 @@ public sealed class CodePicker : StackPanel
     /// <summary>
     /// צבע מערך RGB שלם (0xRRGGBB).
     /// </summary>
-    private static Color C(int rgb) =>
+    private static Color FromRgb(int rgb) =>
         Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
 
     /// <summary>
@@ -288,7 +284,7 @@ public sealed class CodePicker : StackPanel
         var g = new Grid { Width = w, Height = h, FlowDirection = FlowDirection.LeftToRight, ClipToBounds = true };
         g.Children.Add(new System.Windows.Shapes.Rectangle
         {
-            Fill = new SolidColorBrush(C(s.Fill.Color))
+            Fill = new SolidColorBrush(FromRgb(s.Fill.Color))
         });
         // The first layer is never drawn here; the background comes from s.Fill. Later layers are
         // painted in order, each over the previous one.
@@ -298,14 +294,14 @@ public sealed class CodePicker : StackPanel
             {
                 g.Children.Add(new System.Windows.Shapes.Rectangle
                 {
-                    Stroke = new SolidColorBrush(C(layer.Color)),
+                    Stroke = new SolidColorBrush(FromRgb(layer.Color)),
                     StrokeThickness = Math.Max(2, Math.Round(h / 6)),
                     Margin = new Thickness(1)
                 });
                 continue;
             }
             // שכבה לא רציפה: קווים מקבילים לכל זווית של השכבה.
-            var geo = new System.Windows.Media.GeometryGroup();
+            var geo = new GeometryGroup();
             // Line spacing is a third of the height, at least 4: 12 at height 36, about 5.3 at 16,
             // and 4 at 12.
             double sp = Math.Max(4, h / 3);
@@ -323,7 +319,7 @@ public sealed class CodePicker : StackPanel
                 for (double d = -len; d <= len; d += sp)
                 {
                     double cx = w / 2 + px * d, cy = h / 2 + py * d;
-                    geo.Children.Add(new System.Windows.Media.LineGeometry(
+                    geo.Children.Add(new LineGeometry(
                         new Point(cx - dx * len, cy - dy * len),
                         new Point(cx + dx * len, cy + dy * len)));
                 }
@@ -331,7 +327,7 @@ public sealed class CodePicker : StackPanel
             g.Children.Add(new System.Windows.Shapes.Path
             {
                 Data = geo,
-                Stroke = new SolidColorBrush(C(layer.Color)),
+                Stroke = new SolidColorBrush(FromRgb(layer.Color)),
                 StrokeThickness = 1
             });
         }

@@ -56,7 +56,7 @@ public static class Forms
 
     public static TaskWindow Plan(Ctx ctx, PlanRequest req, string? start = null)
     {
-        var t = Catalog.ByCommand("MVTPLAN")!;
+        var t = Catalog.ByCommand("MVTPLAN");
         return Window(ctx, t, "הגדרת תכנית",
             "השרטוט הזה הוא כל התכנית. כל שכבה שייכת לאחד מחמשת הקבצים של מבא\"ת, ובייצוא כל קובץ נשמר לבד בשם הנכון.",
             start, (w, b) =>
@@ -225,7 +225,7 @@ public static class Forms
 
     public static TaskWindow Gvul(Ctx ctx, GvulRequest req, string? start = null)
     {
-        var t = Catalog.ByCommand("MVTGVUL")!;
+        var t = Catalog.ByCommand("MVTGVUL");
         return Window(ctx, t, "קו כחול",
             "גבול התכנית: פוליליין סגור בשכבה [pgvul1]. בתכנית מפוצלת, פוליליין לכל מתחם. חור בתכנית לא מסמנים בקו הכחול אלא בתא שטח בייעוד 999.",
             start, (w, b) =>
@@ -264,7 +264,7 @@ public static class Forms
 
     public static TaskWindow Cell(Ctx ctx, CellRequest req, string? start = null)
     {
-        var t = Catalog.ByCommand("MVTCELL")!;
+        var t = Catalog.ByCommand("MVTCELL");
         return Window(ctx, t, "תאי שטח",
             "כל תא: פוליליין סגור בשכבה [pcell] ובתוכו בלוק [cellno] אחד עם מספר, קוד ייעוד ושטח מחושב. התאים מכסים את הקו הכחול בלי רווחים ובלי חפיפות.",
             start, (w, b) =>
@@ -416,7 +416,7 @@ public static class Forms
 
     public static TaskWindow Frame(Ctx ctx, FrameRequest req, string? start = null)
     {
-        var t = Catalog.ByCommand("MVTFRAME")!;
+        var t = Catalog.ByCommand("MVTFRAME");
         return Window(ctx, t, "מסגרות הדפסה",
             "מלבן בשכבה [hadpasa] ובתוכו בלוק hadpasa אחד, עם השדות SIZE, SCALE, PAGE ו-PAGES. המסגרות מכסות את כל הקו הכחול, בגודל מטבלת המסגרות, ואף פעם לא מסובבות.",
             start, (w, b) =>
@@ -473,7 +473,7 @@ public static class Forms
                     if (b == "single")
                     {
                         preview.Children.Add(Theme.Text("לוחצים על הפינה השמאלית התחתונה של המסגרת. מסגרת של " + cell.W.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "×" + cell.H.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " מ' נכנסת ישרה, עם בלוק hadpasa בפינה. מספרי הגיליונות (PAGE/PAGES) מתעדכנים בכל המסגרות.", 12.5));
-                        if (req.Size == 3) preview.Children.Add(Theme.Warn("גיליון A3 מותר רק בתכנית הוראתית ובאישור.", false));
+                        if (req.Size == (int)SizeCode.A3) preview.Children.Add(Theme.Warn("גיליון A3 מותר רק בתכנית הוראתית ובאישור.", false));
                         w.SetPrimary("מקם מסגרת");
                         return;
                     }
@@ -489,7 +489,7 @@ public static class Forms
                         (Ctx.SizeTitle(req.Size), "גודל", Theme.Tone.Plain),
                         ("1:" + req.Scale.ToString("#,0"), "קנה מידה", Theme.Tone.Plain)));
                     preview.Children.Add(Theme.Note("רשת של מסגרות שווות סביב הקו הכחול; מסגרת שלא נוגעת בתכנית לא נוצרת. גיליון 1 = השורה העליונה, מימין."));
-                    if (req.Size == 3) preview.Children.Add(Theme.Warn("גיליון A3 מותר רק בתכנית הוראתית ובאישור.", false));
+                    if (req.Size == (int)SizeCode.A3) preview.Children.Add(Theme.Warn("גיליון A3 מותר רק בתכנית הוראתית ובאישור.", false));
                     // The scale number is the denominator, so a smaller number is more detailed.
                     // For example, 1:500 against a suggested 1:1,250 triggers the warning.
                     if (req.Scale < ScaleTable.Suggest(ctx.BlueArea))
@@ -504,7 +504,7 @@ public static class Forms
 
     public static TaskWindow Parcel(Ctx ctx, ParcelRequest req, string? start = null)
     {
-        var t = Catalog.ByCommand("MVTPARCEL")!;
+        var t = Catalog.ByCommand("MVTPARCEL");
         return Window(ctx, t, "גושים, חלקות וישויות",
             "בדרך כלל המודד מביא את קובץ הגושים והחלקות. כאן משלימים או משרטטים בעצמך: גבול גוש בשכבה [1601], חלקה ב-[1602] ובלוק מספר החלקה ב-[1603]. וישויות נוספות (קו בניין, זיקת הנאה...) בשכבה שלהן.",
             start, (w, b) =>
@@ -616,7 +616,7 @@ public static class Forms
 
     public static TaskWindow Check(Ctx ctx, CheckRequest req)
     {
-        var t = Catalog.ByCommand("MVTCHECK")!;
+        var t = Catalog.ByCommand("MVTCHECK");
         return Window(ctx, t, "בדיקה לפני הגשה",
             "אותן בדיקות שהשרת של מבא\"ת מריץ אחרי ההעלאה (ומחזיר תשובה אחרי יום), כאן על השרטוט החי. כל ממצא עם הסבר בעברית, נוסח השגיאה של השרת, זום לישות ותיקון כשהוא פשוט.",
             null, (w, b) =>
@@ -649,7 +649,7 @@ public static class Forms
             var row = new Grid { Margin = new Thickness(0, 0, 0, 4) };
             row.ColumnDefinitions.Add(new ColumnDefinition());
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            // Precedence is attached file, then entity count. With neither, Template and Plan are
+            // Precedence is attached file, then entity count. With neither, Gvul and Plan are
             // flagged as mandatory and in error colour, and the other kinds are shown dimmed as
             // not included.
             string state = path.Length > 0 ? "קובץ המודד"
@@ -675,7 +675,7 @@ public static class Forms
     /// <summary>ייצוא החמישה + ZIP שטוח: בדיקה רצה ראשונה, שם קובץ, מיקום, ואז קבצים.</summary>
     public static TaskWindow Export(Ctx ctx, ExportRequest req)
     {
-        var t = Catalog.ByCommand("MVTEXPORT")!;
+        var t = Catalog.ByCommand("MVTEXPORT");
         return Window(ctx, t, "ייצוא להגשה",
             "כל קובץ נשמר לבד בגרסת AutoCAD 2004, בשם הנכון, ואז ZIP שטוח: בלי תיקיות, בלי סיסמה ובלי קבצים נוספים. הבדיקה רצה קודם.",
             null, (w, b) =>
@@ -728,7 +728,7 @@ public static class Forms
                     var sim = new Ctx { Plan = new PlanInfo { Number = req.Name, SurveyFile = ctx.Plan.SurveyFile, ParcelFile = ctx.Plan.ParcelFile }, Counts = ctx.Counts };
                     files.Content = new StackPanel { Children = { FileTable(sim), Theme.Note("ZIP: " + Files.SafeName(req.Name) + ".zip, הקבצים ישר בשורש. אחר כך מעלים אותו במסך «קליטת קבצי תשריט מצב מוצע» (SI120).") } };
                     // Counts files with entities, plus attached survey or parcel files, plus
-                    // Template and Plan, which are always counted. With an empty drawing and no
+                    // Gvul and Plan, which are always counted. With an empty drawing and no
                     // attachments this gives 2.
                     int n = Files.Order.Count(k => (ctx.Counts.TryGetValue(k, out var c) && c > 0) || (k == FileKind.Survey && ctx.Plan.SurveyFile.Length > 0) || (k == FileKind.Parcel && ctx.Plan.ParcelFile.Length > 0) || k == FileKind.Gvul || k == FileKind.Plan);
                     w.SetPrimary("ייצא " + n + " קבצים + ZIP", chk.Errors == 0 || req.Anyway);

@@ -117,11 +117,11 @@ public sealed class TaskWindow : Window
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        help = Theme.Styled<Button>(new Button { VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed }, "Link");
+        help = Theme.Styled(new Button { VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed }, "Link");
         help.Click += (_, _) => helpOpen?.Invoke();
         footer.Children.Add(help);
 
-        var right = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var right = new StackPanel { Orientation = Orientation.Horizontal };
         Grid.SetColumn(right, 2);
         cancel = new Button
         {
@@ -137,7 +137,7 @@ public sealed class TaskWindow : Window
         // Ok is cleared before the second action, so closing from it counts as not accepted unless
         // the action calls CloseOk.
         second.Click += (_, _) => { Ok = false; Second?.Invoke(); };
-        primary = Theme.Styled<Button>(new Button { Content = "אישור" }, "Primary");
+        primary = Theme.Styled(new Button { Content = "אישור" }, "Primary");
         primary.Click += (_, _) => Press();
         right.Children.Add(cancel);
         right.Children.Add(second);
@@ -166,7 +166,7 @@ public sealed class TaskWindow : Window
             var row = new WrapPanel { Margin = new Thickness(0, 0, -6, -6) };
             foreach (var b in this.branches)
             {
-                var label = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+                var label = new StackPanel { Orientation = Orientation.Horizontal };
                 label.Children.Add(new TextBlock { Text = b.Title });
                 var tag = new TextBlock
                 {
@@ -177,10 +177,10 @@ public sealed class TaskWindow : Window
                 // inside the Hebrew label.
                 if (!b.Soon) { tag.FontFamily = Theme.Mono; tag.FlowDirection = FlowDirection.LeftToRight; }
                 label.Children.Add(tag);
-                var rb = Theme.Styled<RadioButton>(new RadioButton
+                var rb = Theme.Styled(new RadioButton
                 {
                     Content = label, GroupName = "branch", IsEnabled = !b.Soon, Tag = b.Key,
-                    ToolTip = b.Soon ? (object)"יגיע בגרסה הבאה" : "קיצור: " + b.Shortcut,
+                    ToolTip = b.Soon ? "יגיע בגרסה הבאה" : "קיצור: " + b.Shortcut,
                 }, "Branch");
                 rb.Checked += (s, _) => Show((string)((RadioButton)s).Tag);
                 branchButtons.Add(rb);
