@@ -16,7 +16,7 @@ namespace Obrinia.Plugin
     /// <summary>The drawing as the plug-in reads and writes it: the plan, the blue line, cells, frames, attributes, and the drawing as the check's files.</summary>
     internal static partial class Cad
     {
-        static readonly ValidationOptions O = new ValidationOptions();
+        static readonly ValidationOptions Options = new ValidationOptions();
         const string PlanKey = "OBRINIA_PLAN";
 
         static bool Is(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
@@ -117,7 +117,7 @@ namespace Obrinia.Plugin
             return c;
         }
 
-        static List<Pt> Ring(Polyline pl) => Geo.Flatten(ToCore(pl), O.ArcChordTolerance, true);
+        static List<Pt> Ring(Polyline pl) => Geo.Flatten(ToCore(pl), Options.ArcChordTolerance, true);
 
         public static double Area(Polyline pl) => Geo.Area(ToCore(pl));
 
@@ -127,7 +127,7 @@ namespace Obrinia.Plugin
             var rings = new List<List<Pt>>();
             open = 0;
             foreach (Polyline pl in PolylinesOn(tr, db, "pgvul1"))
-                if (Geo.IsClosed(ToCore(pl), O.PointTolerance)) rings.Add(Ring(pl)); else open++;
+                if (Geo.IsClosed(ToCore(pl), Options.PointTolerance)) rings.Add(Ring(pl)); else open++;
             return rings;
         }
 
@@ -163,7 +163,7 @@ namespace Obrinia.Plugin
             foreach (Polyline pl in PolylinesOn(tr, db, "pcell"))
             {
                 List<Pt> ring = Ring(pl);
-                BlockReference b = ring.Count < 3 ? null : blocks.FirstOrDefault(x => !used.Contains(x.ObjectId) && Geo.PointInRing(P(x.Position), ring, O.PointTolerance) == 1);
+                BlockReference b = ring.Count < 3 ? null : blocks.FirstOrDefault(x => !used.Contains(x.ObjectId) && Geo.PointInRing(P(x.Position), ring, Options.PointTolerance) == 1);
                 if (b != null) used.Add(b.ObjectId);
                 cells.Add(Cell(tr, b, pl.ObjectId, ring, Area(pl), b != null ? P(b.Position) : ring.Count > 0 ? Core.Cells.LabelPoint(ring) : default));
             }
@@ -186,7 +186,7 @@ namespace Obrinia.Plugin
             return PolylinesOn(tr, db, layer).Select(pl =>
             {
                 List<Pt> ring = Ring(pl);
-                return Tuple.Create(pl, ring.Count < 3 ? null : blocks.FirstOrDefault(b => Geo.PointInRing(P(b.Position), ring, O.PointTolerance) == 1));
+                return Tuple.Create(pl, ring.Count < 3 ? null : blocks.FirstOrDefault(b => Geo.PointInRing(P(b.Position), ring, Options.PointTolerance) == 1));
             }).ToList();
         }
 

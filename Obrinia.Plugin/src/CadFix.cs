@@ -115,7 +115,7 @@ namespace Obrinia.Plugin
                 case "GEN-09": return Flatten(tr, db, e, made);
                 case "INT-19":
                     if (!(e is Polyline open) || open.Closed) return null;
-                    if (!Close(open, O.PointTolerance)) { open.UpgradeOpen(); open.Closed = true; }
+                    if (!Close(open, Options.PointTolerance)) { open.UpgradeOpen(); open.Closed = true; }
                     made.Add(open);
                     return "פוליליין נסגר";
                 case "GEN-11": case "GEN-08": case "GV-02": case "PC-12":
@@ -185,7 +185,7 @@ namespace Obrinia.Plugin
                 case Spline _:
                     var c2 = (Curve)e;
                     bool closed = c2.StartPoint.GetDistanceTo(c2.EndPoint) < 1e-9;
-                    pl = Poly(Fixes.Flat(Fixes.Sample(t => P(c2.GetPointAtParameter(t)), c2.StartParam, c2.EndParam, O.ArcChordTolerance), closed), closed);
+                    pl = Poly(Fixes.Flat(Fixes.Sample(t => P(c2.GetPointAtParameter(t)), c2.StartParam, c2.EndParam, Options.ArcChordTolerance), closed), closed);
                     break;
                 default: return null;
             }
